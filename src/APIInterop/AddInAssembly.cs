@@ -1,0 +1,15 @@
+using System.Diagnostics.CodeAnalysis;
+
+namespace APIInterop
+{
+	#region APIInterop
+
+		internal class AddInAssembly
+		{
+			public AddInAssembly()
+			{
+			}
+		}
+		#endregion
+		
+}

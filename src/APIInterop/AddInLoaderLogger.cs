@@ -1,0 +1,15 @@
+using AddInLoader;
+
+namespace APIInterop
+{
+	#region APIInterop
+
+		internal class AddInLoaderLogger : AddInLoader.ILogger
+		{
+			public AddInLoaderLogger()
+			{
+			}
+		}
+		#endregion
+		
+}

@@ -1,0 +1,341 @@
+using System.Collections.Generic;
+using System.Reflection;
+using System.Linq;
+using System.IO;
+using System.Threading;
+using System;
+using System.Runtime.InteropServices;
+
+namespace APIInterop
+{
+	#region APIInterop
+
+		/// <summary>
+		/// Scoped monitor lock: the constructor enters the monitor on the given object and Dispose
+		/// exits it, so a using block holds the lock for exactly its scope.
+		/// </summary>
+		internal class Lock : System.IDisposable
+		{
+			#region Private Interface Data Members
+
+			private object m_pObject;
+
+			#endregion
+
+			#region Instance Constructors & Destructor
+
+			public Lock(object pObject)
+			{
+				m_pObject = pObject;
+				// Monitor.Enter blocks until the lock is free and is reentrant, so a thread that
+				// already holds it enters again and must exit once per entry.
+				System.Threading.Monitor.Enter(m_pObject);
+
+				GC.KeepAlive((object)this);
+			}
+
+			#endregion
+
+			#region APIInterop.Lock Methods
+
+			/// <summary>
+			/// Reports whether the calling thread holds the monitor, so a caller can avoid taking
+			/// it a second time.
+			/// </summary>
+			[return: MarshalAs(UnmanagedType.U1)]
+			public static bool IsAlreadyLockedByThread(object pObject)
+			{
+				return System.Threading.Monitor.IsEntered(pObject);
+			}
+
+			private void Unlock()
+			{
+				System.Threading.Monitor.Exit(m_pObject);
+
+				GC.KeepAlive((object)this);
+			}
+
+			#endregion
+
+			#region APIInterop.Lock Methods (Implementing IDisposable)
+			protected virtual void Dispose(
+				[MarshalAs(UnmanagedType.U1)] bool disposing)
+			{
+				// Only the explicit Dispose path releases the monitor, because Monitor.Exit must
+				// run on the thread that entered it.
+				if( disposing )
+				{
+					{
+						System.Threading.Monitor.Exit(m_pObject);
+
+						GC.KeepAlive((object)this);
+					}
+				}
+			}
+
+			public void Dispose()
+			{
+				{
+				Dispose(true);
+				GC.SuppressFinalize((object)this);
+				GC.KeepAlive((object)this);	};
+			}
+			#endregion
+		}
+
+		public partial class AssemblyConflictsChecker
+		{
+			#region Private Interface Data Fields
+
+			private static bool s_isSettedEventHandler = false;
+
+			private static bool s_isMsgBoxInprogress = false;
+			private static System.Collections.Generic.Queue<System.Tuple<AssemblyConflictsChecker, string>> s_msgBoxQueue = null;
+
+			private static readonly object s_lockObject = new object();
+
+			#endregion
+
+			#region Public Static Methods
+
+				/// <summary>
+				/// Returns one shared checker per add-in assembly, keyed by the assembly's full
+				/// name, or null when no loaded non-dynamic assembly matches by simple name or by
+				/// file location.
+				/// </summary>
+				public static AssemblyConflictsChecker CreateInstance(string addinName, string vendor)
+				{
+					AssemblyConflictsChecker result;
+					{
+						AssemblyConflictsChecker checker;
+						lock(s_lockObject)
+						{
+							System.Reflection.Assembly lVarAddinAssembly = null;
+							// GetAssemblies returns a fresh snapshot on every call, so assemblies
+							// loading meanwhile can change the bound and the index between
+							// iterations.
+							for(int i = 0;
+							i < System.AppDomain.CurrentDomain.GetAssemblies().Length; ++i)
+							{
+								System.Reflection.Assembly loadedAssembly;
+								loadedAssembly = System.AppDomain.CurrentDomain.GetAssemblies()[ i ];
+								if
+								(
+									!loadedAssembly.IsDynamic
+								&&
+									(loadedAssembly.GetName().Name == addinName
+									|| loadedAssembly.Location == addinName
+									)
+								)
+								{
+									lVarAddinAssembly = loadedAssembly;
+									break;
+								}
+							}
+							if(lVarAddinAssembly == null)
+							{
+								return null;
+							}
+							string assemblyName = lVarAddinAssembly.FullName;
+							// A second request for the same assembly returns the first checker, so
+							// the vendor passed with that second request is not stored.
+							if(s_rootAssemblies.ContainsKey(assemblyName))
+							{
+								checker = s_rootAssemblies[ assemblyName ];
+								return checker;
+							}
+							checker = new AssemblyConflictsChecker(lVarAddinAssembly.GetName().Name, vendor);
+							s_rootAssemblies[ assemblyName ] = checker;
+
+							result = checker;
+						}
+					}
+					return result;
+				}
+
+				/// <summary>
+				/// Returns an empty string when nothing conflicts or the assembly is not found;
+				/// otherwise a header line and then one line per conflicting reference, joined with
+				/// "\n".
+				/// </summary>
+				public static string CheckVersionConflicts(string assemblyForCheckName)
+				{
+					string result;
+					{
+						lock(s_lockObject)
+						{
+							System.Reflection.Assembly theAssembly = null;
+							System.Collections.Generic.List<string> errs = new System.Collections.Generic.List<string>();
+							System.Collections.Generic.Dictionary<string, System.Version> allAssems = new System.Collections.Generic.Dictionary<string, System.Version>();
+
+							for(int i = 0;
+							i < System.AppDomain.CurrentDomain.GetAssemblies().Length; ++i)
+							{
+								System.Reflection.Assembly theAssemblyE;
+								theAssemblyE = System.AppDomain.CurrentDomain.GetAssemblies()[ i ];
+								System.Version assemblyVersion = theAssemblyE.GetName().Version;
+								string assemblyName = theAssemblyE.GetName().Name;
+								// Keyed by simple name, so when two loaded assemblies share a name
+								// only the version of the one enumerated last is kept, and dynamic
+								// assemblies are included.
+								allAssems[ assemblyName ] = assemblyVersion;
+								if(!theAssemblyE.IsDynamic)
+								{
+									if(theAssemblyE.GetName().Name == assemblyForCheckName
+									|| theAssemblyE.Location == assemblyForCheckName
+									)
+									{
+										theAssembly = theAssemblyE;
+									}
+								}
+							}
+
+							if(theAssembly != (System.Reflection.Assembly)null)
+							{
+								System.Reflection.AssemblyName[] referencedAssemblies;
+								referencedAssemblies = theAssembly.GetReferencedAssemblies();
+
+								for(int i = 0;
+								i < referencedAssemblies.Length; ++i)
+								{
+									System.Reflection.AssemblyName referencedAssembly;
+									referencedAssembly = referencedAssemblies[ i ];
+									if(allAssems.ContainsKey(referencedAssembly.Name))
+									{
+										if(allAssems[ referencedAssembly.Name ] != referencedAssembly.Version)
+										{
+											string refAssemblyVersion;
+
+											// A reference without a version is reported with an
+											// empty version text.
+											if(referencedAssembly.Version != (System.Version)null)
+												refAssemblyVersion = referencedAssembly.Version.ToString();
+
+											else
+												refAssemblyVersion = "";
+											System.Version loadedTheSameAssemblyVersion;
+											string refAssemblyName;
+											loadedTheSameAssemblyVersion = allAssems[ referencedAssembly.Name ];
+											refAssemblyName = referencedAssembly.Name;
+											string err;
+											err = string.Format("Addin's module {0} of version {1} conflicts with same preloaded module of version {2}", refAssemblyName, refAssemblyVersion, loadedTheSameAssemblyVersion);
+											errs.Add(err);
+										}
+									}
+								}
+							}
+
+							if(errs.Count > 0)
+							{
+								string assemblyNameOnly;
+								string headerError;
+
+								// GetFileName keeps only the final segment, so a full path becomes
+								// a bare file name in the header.
+								assemblyNameOnly = System.IO.Path.GetFileName(assemblyForCheckName);
+
+								headerError = string.Format(": Assembly version conflict in some references in {0} assembly", assemblyNameOnly);
+
+								errs.Insert(0, headerError);
+							}
+
+							result = string.Join("\n", errs);
+						}
+					}
+
+					return result;
+				}
+
+				/// <summary>
+				/// The flag makes repeated calls subscribe only once, so the handler does not run
+				/// twice per load. The flag itself is not guarded by the lock.
+				/// </summary>
+				public static void LoadEventHandler()
+				{
+					if(!s_isSettedEventHandler)
+					{
+						System.AppDomain.CurrentDomain.AssemblyLoad += new System.AssemblyLoadEventHandler(AssemblyLoadEventHandler);
+
+						s_isSettedEventHandler = true;
+					}
+				}
+
+				public static void UnLoadEventHandler()
+				{
+					if(s_isSettedEventHandler)
+					{
+						// Removing works with a new delegate instance because delegate equality
+						// compares target and method.
+						System.AppDomain.CurrentDomain.AssemblyLoad -= new System.AssemblyLoadEventHandler(AssemblyLoadEventHandler);
+
+						s_isSettedEventHandler = false;
+					}
+				}
+
+			#endregion
+
+			public string AssemblyName
+			{
+				get; set;
+			}
+
+			public string Vendor
+			{
+				get; set;
+			}
+
+			#region Private Static Methods
+
+					/// <summary>
+					/// Registers a dependent assembly under its root's checker so both full names
+					/// map to the same instance; returns null and registers nothing when the root
+					/// is unknown.
+					/// </summary>
+					private static AssemblyConflictsChecker GetRootAssemblyConflictsChecker(string rootAssemblyFullName, string assemblyFullName)
+					{
+						AssemblyConflictsChecker result;
+						{
+							lock(s_lockObject)
+							{
+								if
+								(
+									!s_rootAssemblies.ContainsKey(rootAssemblyFullName)
+								)
+								
+								{
+									return null;
+								}
+								
+								AssemblyConflictsChecker checker;
+								checker = s_rootAssemblies[ rootAssemblyFullName ];
+								s_rootAssemblies[ assemblyFullName ] = checker;
+
+								result = checker;
+							}
+						}
+						return result;
+					}
+
+			#endregion
+
+			#region Instance Constructors & Destructor
+
+				static AssemblyConflictsChecker()
+				{
+					s_rootAssemblies = new System.Collections.Generic.Dictionary<string, AssemblyConflictsChecker>();
+					s_msgBoxQueue = new System.Collections.Generic.Queue<System.Tuple<AssemblyConflictsChecker, string>>();
+				}
+
+				private AssemblyConflictsChecker(string assemblyName, string vendor)
+				{
+					AssemblyConflictsChecker _this = this;
+					_this.AssemblyName = assemblyName;
+
+					_this.Vendor = vendor;
+				}
+
+			#endregion
+		}
+		#endregion
+		
+}

@@ -1,0 +1,13 @@
+namespace APIInterop
+{
+	#region APIInterop
+
+		internal class ContextSettingsUtils
+		{
+			public ContextSettingsUtils()
+			{
+			}
+		}
+		#endregion
+		
+}

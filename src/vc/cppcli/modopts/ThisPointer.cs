@@ -1,0 +1,14 @@
+namespace vc.cppcli.modopts
+{
+    #region vc.cppcli.modopts
+
+    	
+		internal class ThisPointer
+		{
+			public ThisPointer()
+			{
+			}
+		}
+		#endregion
+		
+}
