@@ -87,6 +87,8 @@ namespace APIInterop
 		{
 			#region Private Interface Data Fields
 
+			private static System.Collections.Generic.Dictionary<string, AssemblyConflictsChecker> s_rootAssemblies = null;
+
 			private static bool s_isSettedEventHandler = false;
 
 			private static bool s_isMsgBoxInprogress = false;
@@ -314,6 +316,74 @@ namespace APIInterop
 							}
 						}
 						return result;
+					}
+
+					/// <summary>
+					/// Registers a loaded module under the add-in of a registered assembly that
+					/// references it, checks it, and shows a non-empty report in a message box.
+					/// Reports that arrive while a box is open wait in the queue; the call that
+					/// opened the first box shows them in order until the queue is empty.
+					/// </summary>
+					private static void AssemblyLoadEventHandler(object sender, System.AssemblyLoadEventArgs args)
+					{
+						System.Reflection.Assembly module = args.LoadedAssembly;
+						if(module.IsDynamic)
+						{
+							return;
+						}
+						string moduleName = module.GetName().Name;
+						AssemblyConflictsChecker checker = null;
+						using(new Lock(s_lockObject))
+						{
+							foreach(System.Reflection.Assembly registered in System.AppDomain.CurrentDomain.GetAssemblies())
+							{
+								if
+								(
+									!registered.IsDynamic
+								&&
+									s_rootAssemblies.ContainsKey(registered.FullName)
+								&&
+									registered.GetReferencedAssemblies().Any(reference => reference.Name == moduleName)
+								)
+								{
+									checker = GetRootAssemblyConflictsChecker(registered.FullName, module.FullName);
+									break;
+								}
+							}
+						}
+						if(checker == null)
+						{
+							return;
+						}
+						string report = CheckVersionConflicts(moduleName);
+						if(report.Length == 0)
+						{
+							return;
+						}
+						using(new Lock(s_lockObject))
+						{
+							s_msgBoxQueue.Enqueue(System.Tuple.Create(checker, report));
+							if(s_isMsgBoxInprogress)
+							{
+								return;
+							}
+							s_isMsgBoxInprogress = true;
+						}
+						while(true)
+						{
+							System.Tuple<AssemblyConflictsChecker, string> message;
+							using(new Lock(s_lockObject))
+							{
+								if(s_msgBoxQueue.Count == 0)
+								{
+									s_isMsgBoxInprogress = false;
+									return;
+								}
+								message = s_msgBoxQueue.Dequeue();
+							}
+							string caption = string.Format("{0} ({1})", message.Item1.AssemblyName, message.Item1.Vendor);
+							AddInLoader.MessageBox.Show(caption, message.Item2);
+						}
 					}
 
 			#endregion

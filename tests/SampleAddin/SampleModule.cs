@@ -1,0 +1,6 @@
+namespace SampleAddin
+{
+	public class SampleModule
+	{
+	}
+}
