@@ -4,7 +4,6 @@ using System.Linq;
 using System.IO;
 using System.Threading;
 using System;
-using System.Runtime.InteropServices;
 
 namespace APIInterop
 {
@@ -30,8 +29,6 @@ namespace APIInterop
 				// Monitor.Enter blocks until the lock is free and is reentrant, so a thread that
 				// already holds it enters again and must exit once per entry.
 				System.Threading.Monitor.Enter(m_pObject);
-
-				GC.KeepAlive((object)this);
 			}
 
 			#endregion
@@ -42,7 +39,6 @@ namespace APIInterop
 			/// Reports whether the calling thread holds the monitor, so a caller can avoid taking
 			/// it a second time.
 			/// </summary>
-			[return: MarshalAs(UnmanagedType.U1)]
 			public static bool IsAlreadyLockedByThread(object pObject)
 			{
 				return System.Threading.Monitor.IsEntered(pObject);
@@ -51,34 +47,25 @@ namespace APIInterop
 			private void Unlock()
 			{
 				System.Threading.Monitor.Exit(m_pObject);
-
-				GC.KeepAlive((object)this);
 			}
 
 			#endregion
 
 			#region APIInterop.Lock Methods (Implementing IDisposable)
-			protected virtual void Dispose(
-				[MarshalAs(UnmanagedType.U1)] bool disposing)
+			protected virtual void Dispose(bool disposing)
 			{
 				// Only the explicit Dispose path releases the monitor, because Monitor.Exit must
 				// run on the thread that entered it.
 				if( disposing )
 				{
-					{
-						System.Threading.Monitor.Exit(m_pObject);
-
-						GC.KeepAlive((object)this);
-					}
+					System.Threading.Monitor.Exit(m_pObject);
 				}
 			}
 
 			public void Dispose()
 			{
-				{
 				Dispose(true);
-				GC.SuppressFinalize((object)this);
-				GC.KeepAlive((object)this);	};
+				GC.SuppressFinalize(this);
 			}
 			#endregion
 		}
