@@ -94,52 +94,47 @@ namespace APIInterop
 				/// </summary>
 				public static AssemblyConflictsChecker CreateInstance(string addinName, string vendor)
 				{
-					AssemblyConflictsChecker result;
+					AssemblyConflictsChecker checker;
+					lock(s_lockObject)
 					{
-						AssemblyConflictsChecker checker;
-						lock(s_lockObject)
+						System.Reflection.Assembly lVarAddinAssembly = null;
+						// GetAssemblies returns a fresh snapshot on every call, so assemblies
+						// loading meanwhile can change the bound and the index between
+						// iterations.
+						for(int i = 0;
+						i < System.AppDomain.CurrentDomain.GetAssemblies().Length; ++i)
 						{
-							System.Reflection.Assembly lVarAddinAssembly = null;
-							// GetAssemblies returns a fresh snapshot on every call, so assemblies
-							// loading meanwhile can change the bound and the index between
-							// iterations.
-							for(int i = 0;
-							i < System.AppDomain.CurrentDomain.GetAssemblies().Length; ++i)
-							{
-								System.Reflection.Assembly loadedAssembly;
-								loadedAssembly = System.AppDomain.CurrentDomain.GetAssemblies()[ i ];
-								if
-								(
-									!loadedAssembly.IsDynamic
-								&&
-									(loadedAssembly.GetName().Name == addinName
-									|| loadedAssembly.Location == addinName
-									)
+							System.Reflection.Assembly loadedAssembly;
+							loadedAssembly = System.AppDomain.CurrentDomain.GetAssemblies()[ i ];
+							if
+							(
+								!loadedAssembly.IsDynamic
+							&&
+								(loadedAssembly.GetName().Name == addinName
+								|| loadedAssembly.Location == addinName
 								)
-								{
-									lVarAddinAssembly = loadedAssembly;
-									break;
-								}
-							}
-							if(lVarAddinAssembly == null)
+							)
 							{
-								return null;
+								lVarAddinAssembly = loadedAssembly;
+								break;
 							}
-							string assemblyName = lVarAddinAssembly.FullName;
-							// A second request for the same assembly returns the first checker, so
-							// the vendor passed with that second request is not stored.
-							if(s_rootAssemblies.ContainsKey(assemblyName))
-							{
-								checker = s_rootAssemblies[ assemblyName ];
-								return checker;
-							}
-							checker = new AssemblyConflictsChecker(lVarAddinAssembly.GetName().Name, vendor);
-							s_rootAssemblies[ assemblyName ] = checker;
-
-							result = checker;
 						}
+						if(lVarAddinAssembly == null)
+						{
+							return null;
+						}
+						string assemblyName = lVarAddinAssembly.FullName;
+						// A second request for the same assembly returns the first checker, so
+						// the vendor passed with that second request is not stored.
+						if(s_rootAssemblies.ContainsKey(assemblyName))
+						{
+							checker = s_rootAssemblies[ assemblyName ];
+							return checker;
+						}
+						checker = new AssemblyConflictsChecker(lVarAddinAssembly.GetName().Name, vendor);
+						s_rootAssemblies[ assemblyName ] = checker;
 					}
-					return result;
+					return checker;
 				}
 
 				/// <summary>
@@ -149,90 +144,85 @@ namespace APIInterop
 				/// </summary>
 				public static string CheckVersionConflicts(string assemblyForCheckName)
 				{
-					string result;
+					lock(s_lockObject)
 					{
-						lock(s_lockObject)
+						System.Reflection.Assembly theAssembly = null;
+						System.Collections.Generic.List<string> errs = new System.Collections.Generic.List<string>();
+						System.Collections.Generic.Dictionary<string, System.Version> allAssems = new System.Collections.Generic.Dictionary<string, System.Version>();
+
+						for(int i = 0;
+						i < System.AppDomain.CurrentDomain.GetAssemblies().Length; ++i)
 						{
-							System.Reflection.Assembly theAssembly = null;
-							System.Collections.Generic.List<string> errs = new System.Collections.Generic.List<string>();
-							System.Collections.Generic.Dictionary<string, System.Version> allAssems = new System.Collections.Generic.Dictionary<string, System.Version>();
+							System.Reflection.Assembly theAssemblyE;
+							theAssemblyE = System.AppDomain.CurrentDomain.GetAssemblies()[ i ];
+							System.Version assemblyVersion = theAssemblyE.GetName().Version;
+							string assemblyName = theAssemblyE.GetName().Name;
+							// Keyed by simple name, so when two loaded assemblies share a name
+							// only the version of the one enumerated last is kept, and dynamic
+							// assemblies are included.
+							allAssems[ assemblyName ] = assemblyVersion;
+							if(!theAssemblyE.IsDynamic)
+							{
+								if(theAssemblyE.GetName().Name == assemblyForCheckName
+								|| theAssemblyE.Location == assemblyForCheckName
+								)
+								{
+									theAssembly = theAssemblyE;
+								}
+							}
+						}
+
+						if(theAssembly != null)
+						{
+							System.Reflection.AssemblyName[] referencedAssemblies;
+							referencedAssemblies = theAssembly.GetReferencedAssemblies();
 
 							for(int i = 0;
-							i < System.AppDomain.CurrentDomain.GetAssemblies().Length; ++i)
+							i < referencedAssemblies.Length; ++i)
 							{
-								System.Reflection.Assembly theAssemblyE;
-								theAssemblyE = System.AppDomain.CurrentDomain.GetAssemblies()[ i ];
-								System.Version assemblyVersion = theAssemblyE.GetName().Version;
-								string assemblyName = theAssemblyE.GetName().Name;
-								// Keyed by simple name, so when two loaded assemblies share a name
-								// only the version of the one enumerated last is kept, and dynamic
-								// assemblies are included.
-								allAssems[ assemblyName ] = assemblyVersion;
-								if(!theAssemblyE.IsDynamic)
+								System.Reflection.AssemblyName referencedAssembly;
+								referencedAssembly = referencedAssemblies[ i ];
+								if(allAssems.ContainsKey(referencedAssembly.Name))
 								{
-									if(theAssemblyE.GetName().Name == assemblyForCheckName
-									|| theAssemblyE.Location == assemblyForCheckName
-									)
+									if(allAssems[ referencedAssembly.Name ] != referencedAssembly.Version)
 									{
-										theAssembly = theAssemblyE;
+										string refAssemblyVersion;
+
+										// A reference without a version is reported with an
+										// empty version text.
+										if(referencedAssembly.Version != null)
+											refAssemblyVersion = referencedAssembly.Version.ToString();
+
+										else
+											refAssemblyVersion = "";
+										System.Version loadedTheSameAssemblyVersion;
+										string refAssemblyName;
+										loadedTheSameAssemblyVersion = allAssems[ referencedAssembly.Name ];
+										refAssemblyName = referencedAssembly.Name;
+										string err;
+										err = string.Format("Addin's module {0} of version {1} conflicts with same preloaded module of version {2}", refAssemblyName, refAssemblyVersion, loadedTheSameAssemblyVersion);
+										errs.Add(err);
 									}
 								}
 							}
-
-							if(theAssembly != (System.Reflection.Assembly)null)
-							{
-								System.Reflection.AssemblyName[] referencedAssemblies;
-								referencedAssemblies = theAssembly.GetReferencedAssemblies();
-
-								for(int i = 0;
-								i < referencedAssemblies.Length; ++i)
-								{
-									System.Reflection.AssemblyName referencedAssembly;
-									referencedAssembly = referencedAssemblies[ i ];
-									if(allAssems.ContainsKey(referencedAssembly.Name))
-									{
-										if(allAssems[ referencedAssembly.Name ] != referencedAssembly.Version)
-										{
-											string refAssemblyVersion;
-
-											// A reference without a version is reported with an
-											// empty version text.
-											if(referencedAssembly.Version != (System.Version)null)
-												refAssemblyVersion = referencedAssembly.Version.ToString();
-
-											else
-												refAssemblyVersion = "";
-											System.Version loadedTheSameAssemblyVersion;
-											string refAssemblyName;
-											loadedTheSameAssemblyVersion = allAssems[ referencedAssembly.Name ];
-											refAssemblyName = referencedAssembly.Name;
-											string err;
-											err = string.Format("Addin's module {0} of version {1} conflicts with same preloaded module of version {2}", refAssemblyName, refAssemblyVersion, loadedTheSameAssemblyVersion);
-											errs.Add(err);
-										}
-									}
-								}
-							}
-
-							if(errs.Count > 0)
-							{
-								string assemblyNameOnly;
-								string headerError;
-
-								// GetFileName keeps only the final segment, so a full path becomes
-								// a bare file name in the header.
-								assemblyNameOnly = System.IO.Path.GetFileName(assemblyForCheckName);
-
-								headerError = string.Format(": Assembly version conflict in some references in {0} assembly", assemblyNameOnly);
-
-								errs.Insert(0, headerError);
-							}
-
-							result = string.Join("\n", errs);
 						}
-					}
 
-					return result;
+						if(errs.Count > 0)
+						{
+							string assemblyNameOnly;
+							string headerError;
+
+							// GetFileName keeps only the final segment, so a full path becomes
+							// a bare file name in the header.
+							assemblyNameOnly = System.IO.Path.GetFileName(assemblyForCheckName);
+
+							headerError = string.Format(": Assembly version conflict in some references in {0} assembly", assemblyNameOnly);
+
+							errs.Insert(0, headerError);
+						}
+
+						return string.Join("\n", errs);
+					}
 				}
 
 				/// <summary>
@@ -282,27 +272,23 @@ namespace APIInterop
 					/// </summary>
 					private static AssemblyConflictsChecker GetRootAssemblyConflictsChecker(string rootAssemblyFullName, string assemblyFullName)
 					{
-						AssemblyConflictsChecker result;
+						lock(s_lockObject)
 						{
-							lock(s_lockObject)
+							if
+							(
+								!s_rootAssemblies.ContainsKey(rootAssemblyFullName)
+							)
+							
 							{
-								if
-								(
-									!s_rootAssemblies.ContainsKey(rootAssemblyFullName)
-								)
-								
-								{
-									return null;
-								}
-								
-								AssemblyConflictsChecker checker;
-								checker = s_rootAssemblies[ rootAssemblyFullName ];
-								s_rootAssemblies[ assemblyFullName ] = checker;
-
-								result = checker;
+								return null;
 							}
+							
+							AssemblyConflictsChecker checker;
+							checker = s_rootAssemblies[ rootAssemblyFullName ];
+							s_rootAssemblies[ assemblyFullName ] = checker;
+
+							return checker;
 						}
-						return result;
 					}
 
 					/// <summary>
@@ -385,10 +371,9 @@ namespace APIInterop
 
 				private AssemblyConflictsChecker(string assemblyName, string vendor)
 				{
-					AssemblyConflictsChecker _this = this;
-					_this.AssemblyName = assemblyName;
+					AssemblyName = assemblyName;
 
-					_this.Vendor = vendor;
+					Vendor = vendor;
 				}
 
 			#endregion
