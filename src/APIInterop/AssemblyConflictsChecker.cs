@@ -97,7 +97,7 @@ namespace APIInterop
 					AssemblyConflictsChecker checker;
 					lock(s_lockObject)
 					{
-						System.Reflection.Assembly lVarAddinAssembly = null;
+						System.Reflection.Assembly addinAssembly = null;
 						// GetAssemblies returns a fresh snapshot on every call, so assemblies
 						// loading meanwhile can change the bound and the index between
 						// iterations.
@@ -115,15 +115,15 @@ namespace APIInterop
 								)
 							)
 							{
-								lVarAddinAssembly = loadedAssembly;
+								addinAssembly = loadedAssembly;
 								break;
 							}
 						}
-						if(lVarAddinAssembly == null)
+						if(addinAssembly == null)
 						{
 							return null;
 						}
-						string assemblyName = lVarAddinAssembly.FullName;
+						string assemblyName = addinAssembly.FullName;
 						// A second request for the same assembly returns the first checker, so
 						// the vendor passed with that second request is not stored.
 						if(s_rootAssemblies.ContainsKey(assemblyName))
@@ -131,7 +131,7 @@ namespace APIInterop
 							checker = s_rootAssemblies[ assemblyName ];
 							return checker;
 						}
-						checker = new AssemblyConflictsChecker(lVarAddinAssembly.GetName().Name, vendor);
+						checker = new AssemblyConflictsChecker(addinAssembly.GetName().Name, vendor);
 						s_rootAssemblies[ assemblyName ] = checker;
 					}
 					return checker;
@@ -146,36 +146,36 @@ namespace APIInterop
 				{
 					lock(s_lockObject)
 					{
-						System.Reflection.Assembly theAssembly = null;
+						System.Reflection.Assembly assemblyForCheck = null;
 						System.Collections.Generic.List<string> errs = new System.Collections.Generic.List<string>();
 						System.Collections.Generic.Dictionary<string, System.Version> allAssems = new System.Collections.Generic.Dictionary<string, System.Version>();
 
 						for(int i = 0;
 						i < System.AppDomain.CurrentDomain.GetAssemblies().Length; ++i)
 						{
-							System.Reflection.Assembly theAssemblyE;
-							theAssemblyE = System.AppDomain.CurrentDomain.GetAssemblies()[ i ];
-							System.Version assemblyVersion = theAssemblyE.GetName().Version;
-							string assemblyName = theAssemblyE.GetName().Name;
+							System.Reflection.Assembly loadedAssembly;
+							loadedAssembly = System.AppDomain.CurrentDomain.GetAssemblies()[ i ];
+							System.Version assemblyVersion = loadedAssembly.GetName().Version;
+							string assemblyName = loadedAssembly.GetName().Name;
 							// Keyed by simple name, so when two loaded assemblies share a name
 							// only the version of the one enumerated last is kept, and dynamic
 							// assemblies are included.
 							allAssems[ assemblyName ] = assemblyVersion;
-							if(!theAssemblyE.IsDynamic)
+							if(!loadedAssembly.IsDynamic)
 							{
-								if(theAssemblyE.GetName().Name == assemblyForCheckName
-								|| theAssemblyE.Location == assemblyForCheckName
+								if(loadedAssembly.GetName().Name == assemblyForCheckName
+								|| loadedAssembly.Location == assemblyForCheckName
 								)
 								{
-									theAssembly = theAssemblyE;
+									assemblyForCheck = loadedAssembly;
 								}
 							}
 						}
 
-						if(theAssembly != null)
+						if(assemblyForCheck != null)
 						{
 							System.Reflection.AssemblyName[] referencedAssemblies;
-							referencedAssemblies = theAssembly.GetReferencedAssemblies();
+							referencedAssemblies = assemblyForCheck.GetReferencedAssemblies();
 
 							for(int i = 0;
 							i < referencedAssemblies.Length; ++i)
